@@ -89,9 +89,7 @@ namespace CreateAutomaticHostDump
                     if (memorySize / 1024d / 1024d / 1024d > maximumMemorySize)
                     {
                         Process myProc = new Process();
-                        // The timestamp uses a 12-hour clock without AM/PM, so 09:00 and 21:00
-                        // give the same file name.
-                        myProc.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "procdump.exe"), String.Format("-ma {0} \"{1}\" /accepteula", p.Id, Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, String.Format("dumpHost{0}.dmp", DateTime.Now.ToString("dd_MM_yyyy hh.mm.ss"))) ));
+                        myProc.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "procdump.exe"), String.Format("-ma {0} \"{1}\" /accepteula", p.Id, Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, String.Format("dumpHost{0}.dmp", DateTime.Now.ToString("dd_MM_yyyy HH.mm.ss"))) ));
                         myProc.StartInfo.RedirectStandardOutput = true;
                         myProc.StartInfo.UseShellExecute = false;
                         myProc.Start();
@@ -99,7 +97,7 @@ namespace CreateAutomaticHostDump
                         // the tool's full report.
                         myProc.WaitForExit();
                         var output = myProc.StandardOutput.ReadToEnd();
-                        File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Dump gerado às {0} para o processo {1}. {2}", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss"), p.ProcessName, Environment.NewLine));
+                        File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Dump gerado às {0} para o processo {1}. {2}", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), p.ProcessName, Environment.NewLine));
                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Log: {0} {1}", output, Environment.NewLine + Environment.NewLine + Environment.NewLine));
                         // The mail body is the whole log file, including entries from earlier runs
                         // and earlier errors.
