@@ -8,14 +8,15 @@ using System.Management;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
+using System.Globalization;
 
 namespace CreateAutomaticHostDump
 {
     public partial class Service1 : ServiceBase
     {
         /// <summary>
-        /// Matching processes are captured once, at construction; programs started later are never
-        /// watched, and a watched process that exits stays in the list.
+        /// Matching processes are captured at construction and again before every check, so a
+        /// program that exits or restarts is followed.
         /// </summary>
         public Service1()
         {
@@ -35,6 +36,7 @@ namespace CreateAutomaticHostDump
             catch (Exception ex)
             {
                 File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), ex.Message);
+                throw;
             }
         }
 
@@ -56,30 +58,33 @@ namespace CreateAutomaticHostDump
         }
         protected void CheckProcessMemory()
         {
+            // A process that exits while the list is read has no name left and is skipped.
+            myProcess = new List<Process>(Array.FindAll(Process.GetProcesses(), x =>
+            {
+                try { return x.ProcessName.StartsWith(ConfigurationManager.AppSettings["Application"], StringComparison.InvariantCultureIgnoreCase); }
+                catch (InvalidOperationException) { return false; }
+            }));
             foreach (Process p in myProcess)
             {
                 try
                 {
                     ManagementObjectSearcher searcher;
-                    string strQuery = "SELECT * FROM {0} WHERE Name = '{1}'";
-                    // Backslashes and single quotes are escaped so the name stays a valid WQL
-                    // string literal.
-                    string escapedName = p.ProcessName.Replace("\\", "\\\\").Replace("'", "\\'");
+                    string strQuery = "SELECT * FROM {0} WHERE IDProcess = {1}";
                     if (IsWindows2000orXP())
                     {
-                        searcher = new ManagementObjectSearcher("root\\CIMV2", string.Format(strQuery, "Win32_PerfRawData_PerfProc_Process", escapedName));
+                        searcher = new ManagementObjectSearcher("root\\CIMV2", string.Format(strQuery, "Win32_PerfRawData_PerfProc_Process", p.Id));
                     }
                     else
                     {
-                        searcher = new ManagementObjectSearcher("root\\CIMV2", string.Format(strQuery, "Win32_PerfFormattedData_PerfProc_Process", escapedName));
+                        searcher = new ManagementObjectSearcher("root\\CIMV2", string.Format(strQuery, "Win32_PerfFormattedData_PerfProc_Process", p.Id));
                     }
                     string propertyName = "WorkingSetPrivate";
                     if (IsWindows2000orXP())
                         propertyName = "PrivateBytes";
                     long memorySize = 0;
-                    double maximumMemorySize = Convert.ToDouble(ConfigurationManager.AppSettings["MaxGBMemory"]);
-                    // Several instances of one program share a ProcessName, so the last row
-                    // returned wins; no row leaves memorySize at 0 and nothing is dumped.
+                    double maximumMemorySize = Convert.ToDouble(ConfigurationManager.AppSettings["MaxGBMemory"], CultureInfo.InvariantCulture);
+                    // The row is this process's own; no row (it has exited) leaves memorySize at 0
+                    // and nothing is dumped.
                     foreach (var obj in searcher.Get())
                     {
                         memorySize = Convert.ToInt64(obj[propertyName]);
@@ -93,18 +98,18 @@ namespace CreateAutomaticHostDump
                         myProc.StartInfo.RedirectStandardOutput = true;
                         myProc.StartInfo.UseShellExecute = false;
                         myProc.Start();
-                        // Waits for the dump to finish before reading output, so the log records
-                        // the tool's full report.
-                        myProc.WaitForExit();
+                        // Reads the tool's full report before waiting for it to exit, so a long
+                        // report cannot fill the pipe and stall both.
                         var output = myProc.StandardOutput.ReadToEnd();
+                        myProc.WaitForExit();
                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Dump gerado às {0} para o processo {1}. {2}", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), p.ProcessName, Environment.NewLine));
                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Log: {0} {1}", output, Environment.NewLine + Environment.NewLine + Environment.NewLine));
                         // The mail body is the whole log file, including entries from earlier runs
                         // and earlier errors.
-                        SendMail();
                         // One dump stops all monitoring; the loop in OnStart exits after this
                         // pass.
                         active = false;
+                        SendMail();
                     }
                 }
                 catch (Exception ex)

@@ -63,12 +63,19 @@ namespace CreateAutomaticHostDump.Tests
             return Run(Path.Combine(dir, name), "600");
         }
 
-        private Process StartService(params string[] settings)
+        private Process Launch(params string[] settings)
         {
             File.WriteAllText(Path.Combine(dir, "CreateAutomaticHostDump.exe.config"), "<configuration><appSettings>"
                 + string.Concat(settings.Select(s => s.Split(new[] { '=' }, 2)).Select(s => $"<add key=\"{s[0]}\" value=\"{s[1]}\" />"))
                 + "</appSettings></configuration>");
-            Process service = Run("mono-service", $"--debug -d:{dir} -l:{Lock} CreateAutomaticHostDump.exe");
+            // On a machine whose culture writes decimals with a comma.
+            Environment.SetEnvironmentVariable("LANG", "de_DE.UTF-8");
+            return Run("mono-service", $"--debug -d:{dir} -l:{Lock} CreateAutomaticHostDump.exe");
+        }
+
+        private Process StartService(params string[] settings)
+        {
+            Process service = Launch(settings);
             // Ready once it catches SIGTERM (bit 15 of SigCgt); before that a SIGTERM kills it outright.
             Assert.True(Until(() => File.Exists($"/proc/{service.Id}/status") && (Convert.ToInt64(File.ReadAllLines($"/proc/{service.Id}/status")
                 .First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0));
@@ -97,13 +104,12 @@ namespace CreateAutomaticHostDump.Tests
         }
 
         [Fact]
-        public void MissingApplicationSettingIsLoggedAndTheServiceStillStarts()
+        public void MissingApplicationSettingIsLoggedAndTheServiceDoesNotStart()
         {
-            Process service = StartService("LoopTimeInSeconds=1");
-            Assert.True(Until(() => File.Exists(LogFile)));
+            Process service = Launch("LoopTimeInSeconds=1");
+            Assert.True(service.WaitForExit(30000));
+            Assert.NotEqual(0, service.ExitCode);
             Assert.Contains("Value cannot be null", File.ReadAllText(LogFile));
-            Assert.False(service.HasExited);
-            Stop(service);
         }
 
         [Fact]
@@ -149,6 +155,37 @@ namespace CreateAutomaticHostDump.Tests
         }
 
         [Fact]
+        public void ProgramsStartedAfterTheServiceAreWatched()
+        {
+            using (SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build())
+            {
+                Process service = StartOverTheLimit("latesleep", smtp.Configuration.Port);
+                Process watched = Watched("latesleep");
+                Assert.True(Until(() => smtp.ReceivedEmailCount == 1));
+                Assert.Contains($"Full dump of process {watched.Id} written to", File.ReadAllText(LogFile));
+                Stop(service);
+            }
+        }
+
+        [Fact]
+        public void OfSeveralInstancesOnlyTheOneOverTheLimitIsDumped()
+        {
+            File.Copy("/usr/bin/python3", Path.Combine(dir, "twin"));
+            Process small = Run(Path.Combine(dir, "twin"), "-c \"import time; time.sleep(600)\"");
+            Process large = Run(Path.Combine(dir, "twin"), "-c \"import time; b = b'x' * (64 << 20); time.sleep(600)\"");
+            using (SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build())
+            {
+                Process service = StartService("Application=twin", "MaxGBMemory=0.03", "LoopTimeInSeconds=1", "FromAdrress=service@test.local",
+                    "ToAdrress=admin@test.local", "SmtpServer=127.0.0.1", "Port=" + smtp.Configuration.Port, "SSL=false");
+                Assert.True(Until(() => smtp.ReceivedEmailCount == 1));
+                string log = File.ReadAllText(LogFile);
+                Assert.Contains($"Full dump of process {large.Id} written to", log);
+                Assert.DoesNotContain($"process {small.Id}", log);
+                Stop(service);
+            }
+        }
+
+        [Fact]
         public void UnreachableSmtpServerLogsTheSendError()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -159,6 +196,8 @@ namespace CreateAutomaticHostDump.Tests
             Watched("mailsleep");
             Process service = StartOverTheLimit("mailsleep", port);
             Assert.True(Until(() => File.Exists(LogFile) && File.ReadAllText(LogFile).Contains(error)));
+            Thread.Sleep(3000);
+            Assert.Single(Dumps());
             Stop(service);
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for WMI (System.Management), which Windows serves and Mono does not implement. It
-// answers the one query Service1 makes, SELECT * FROM <class> WHERE Name = '<process name>', with
-// one row for each running process of that name, holding its live memory in bytes:
+// answers the one query Service1 makes, SELECT * FROM <class> WHERE IDProcess = <pid>, with one
+// row while that process runs and none once it has exited, holding its live memory in bytes:
 // Win32_PerfRawData_PerfProc_Process gives PrivateBytes (private committed memory) and
 // Win32_PerfFormattedData_PerfProc_Process gives WorkingSetPrivate (private resident memory, RssAnon
 // in /proc/<pid>/status).
@@ -14,25 +14,25 @@ namespace System.Management
     public class ManagementObjectSearcher
     {
         private readonly string className;
-        private readonly string name;
+        private readonly int id;
 
         public ManagementObjectSearcher(string scope, string queryString)
         {
-            Match query = Regex.Match(queryString, @"FROM\s+(\w+)\s+WHERE\s+Name\s*=\s*'((?:\\.|[^\\'])*)'", RegexOptions.IgnoreCase);
+            Match query = Regex.Match(queryString, @"FROM\s+(\w+)\s+WHERE\s+IDProcess\s*=\s*(\d+)", RegexOptions.IgnoreCase);
             className = query.Groups[1].Value;
-            name = Regex.Replace(query.Groups[2].Value, @"\\(.)", "$1");
+            id = int.Parse(query.Groups[2].Value);
         }
 
         public ManagementObjectCollection Get()
         {
             var rows = new List<ManagementBaseObject>();
-            foreach (Process p in Process.GetProcessesByName(name))
+            if (File.Exists("/proc/" + id + "/status"))
             {
                 var row = new ManagementBaseObject();
                 if (className.Equals("Win32_PerfRawData_PerfProc_Process", StringComparison.OrdinalIgnoreCase))
-                    row.properties["PrivateBytes"] = p.PrivateMemorySize64;
+                    row.properties["PrivateBytes"] = Process.GetProcessById(id).PrivateMemorySize64;
                 else
-                    row.properties["WorkingSetPrivate"] = PrivateResidentBytes(p.Id);
+                    row.properties["WorkingSetPrivate"] = PrivateResidentBytes(id);
                 rows.Add(row);
             }
             return new ManagementObjectCollection(rows);
