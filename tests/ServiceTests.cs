@@ -90,8 +90,10 @@ namespace CreateAutomaticHostDump.Tests
 
         private string[] Dumps() => Directory.GetFiles(dir, "dumpHost*.dmp");
 
-        private Process StartOverTheLimit(string application, int smtpPort) => StartService("Application=" + application,
-            "MaxGBMemory=0.00001", "LoopTimeInSeconds=1", "FromAdrress=service@test.local", "ToAdrress=admin@test.local",
+        private static SimpleSmtpServer Smtp() => Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
+
+        private Process StartOverTheLimit(string application, int smtpPort, string maxGBMemory = "0.00001") => StartService("Application=" + application,
+            "MaxGBMemory=" + maxGBMemory, "LoopTimeInSeconds=1", "FromAdrress=service@test.local", "ToAdrress=admin@test.local",
             "SmtpServer=127.0.0.1", "Port=" + smtpPort, "User=service", "Password=secret", "SSL=false");
 
         [Fact]
@@ -127,7 +129,7 @@ namespace CreateAutomaticHostDump.Tests
         public void OverTheLimitDumpsLogsAndMailsOnce()
         {
             Process watched = Watched("oversleep");
-            using (SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build())
+            using (SimpleSmtpServer smtp = Smtp())
             {
                 Process service = StartOverTheLimit("OVERSLE", smtp.Configuration.Port);
                 Assert.True(Until(() => smtp.ReceivedEmailCount == 1));
@@ -157,7 +159,7 @@ namespace CreateAutomaticHostDump.Tests
         [Fact]
         public void ProgramsStartedAfterTheServiceAreWatched()
         {
-            using (SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build())
+            using (SimpleSmtpServer smtp = Smtp())
             {
                 Process service = StartOverTheLimit("latesleep", smtp.Configuration.Port);
                 Process watched = Watched("latesleep");
@@ -173,10 +175,9 @@ namespace CreateAutomaticHostDump.Tests
             File.Copy("/usr/bin/python3", Path.Combine(dir, "twin"));
             Process small = Run(Path.Combine(dir, "twin"), "-c \"import time; time.sleep(600)\"");
             Process large = Run(Path.Combine(dir, "twin"), "-c \"import time; b = b'x' * (64 << 20); time.sleep(600)\"");
-            using (SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build())
+            using (SimpleSmtpServer smtp = Smtp())
             {
-                Process service = StartService("Application=twin", "MaxGBMemory=0.03", "LoopTimeInSeconds=1", "FromAdrress=service@test.local",
-                    "ToAdrress=admin@test.local", "SmtpServer=127.0.0.1", "Port=" + smtp.Configuration.Port, "SSL=false");
+                Process service = StartOverTheLimit("twin", smtp.Configuration.Port, "0.03");
                 Assert.True(Until(() => smtp.ReceivedEmailCount == 1));
                 string log = File.ReadAllText(LogFile);
                 Assert.Contains($"Full dump of process {large.Id} written to", log);
