@@ -30,7 +30,7 @@ namespace CreateAutomaticHostDump
                     // Prefix match ignoring case, so a setting of "w3" also picks up "w3wp"; a
                     // missing setting makes StartsWith throw, which lands in the catch below.
                     if (p.ProcessName.StartsWith(ConfigurationManager.AppSettings["Application"], StringComparison.InvariantCultureIgnoreCase))
-                        myProcess.Add(p);
+                        watchedProcesses.Add(p);
                 }
             }
             catch (Exception ex)
@@ -40,7 +40,7 @@ namespace CreateAutomaticHostDump
             }
         }
 
-        private List<Process> myProcess = new List<Process>();
+        private List<Process> watchedProcesses = new List<Process>();
         /// <summary>
         /// Cached so the version check runs once per service lifetime.
         /// </summary>
@@ -59,12 +59,12 @@ namespace CreateAutomaticHostDump
         protected void CheckProcessMemory()
         {
             // A process that exits while the list is read has no name left and is skipped.
-            myProcess = new List<Process>(Array.FindAll(Process.GetProcesses(), x =>
+            watchedProcesses = new List<Process>(Array.FindAll(Process.GetProcesses(), x =>
             {
                 try { return x.ProcessName.StartsWith(ConfigurationManager.AppSettings["Application"], StringComparison.InvariantCultureIgnoreCase); }
                 catch (InvalidOperationException) { return false; }
             }));
-            foreach (Process p in myProcess)
+            foreach (Process p in watchedProcesses)
             {
                 try
                 {
