@@ -93,15 +93,15 @@ namespace CreateAutomaticHostDump
                     // MaxGBMemory of 2.5.
                     if (memorySize / 1024d / 1024d / 1024d > maximumMemorySize)
                     {
-                        Process myProc = new Process();
-                        myProc.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "procdump.exe"), String.Format("-ma {0} \"{1}\" /accepteula", p.Id, Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, String.Format("dumpHost{0}.dmp", DateTime.Now.ToString("dd_MM_yyyy HH.mm.ss"))) ));
-                        myProc.StartInfo.RedirectStandardOutput = true;
-                        myProc.StartInfo.UseShellExecute = false;
-                        myProc.Start();
+                        Process procdump = new Process();
+                        procdump.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "procdump.exe"), String.Format("-ma {0} \"{1}\" /accepteula", p.Id, Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, String.Format("dumpHost{0}.dmp", DateTime.Now.ToString("dd_MM_yyyy HH.mm.ss"))) ));
+                        procdump.StartInfo.RedirectStandardOutput = true;
+                        procdump.StartInfo.UseShellExecute = false;
+                        procdump.Start();
                         // Reads the tool's full report before waiting for it to exit, so a long
                         // report cannot fill the pipe and stall both.
-                        var output = myProc.StandardOutput.ReadToEnd();
-                        myProc.WaitForExit();
+                        var output = procdump.StandardOutput.ReadToEnd();
+                        procdump.WaitForExit();
                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Dump gerado às {0} para o processo {1}. {2}", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), p.ProcessName, Environment.NewLine));
                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"), String.Format("Log: {0} {1}", output, Environment.NewLine + Environment.NewLine + Environment.NewLine));
                         // The mail body is the whole log file, including entries from earlier runs
