@@ -129,18 +129,18 @@ namespace CreateAutomaticHostDump
             int port = Convert.ToInt32(ConfigurationManager.AppSettings["Port"]);
             bool hasSSL = Convert.ToBoolean(ConfigurationManager.AppSettings["SSL"]);
 
-            SmtpClient SmtpServer = new SmtpClient(smtpServer, port);
-            SmtpServer.EnableSsl = hasSSL;
-            SmtpServer.Credentials = new NetworkCredential(username, password);
+            SmtpClient smtpClient = new SmtpClient(smtpServer, port);
+            smtpClient.EnableSsl = hasSSL;
+            smtpClient.Credentials = new NetworkCredential(username, password);
             // Domain is set only when configured, leaving a plain user/password credential
             // otherwise.
             if (!string.IsNullOrEmpty(domain))
-                ((NetworkCredential)SmtpServer.Credentials).Domain = domain;
+                ((NetworkCredential)smtpClient.Credentials).Domain = domain;
 
             MailMessage mail = new MailMessage(fromAdress, toAdress);
             mail.Body = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"));
             mail.Subject = "Dump de Host gerado";
-            SmtpServer.Send(mail);
+            smtpClient.Send(mail);
         }
 
         protected override void OnStart(string[] args)
