@@ -120,8 +120,8 @@ namespace CreateAutomaticHostDump
         }
         private void SendMail()
         {
-            string fromAdress = ConfigurationManager.AppSettings["FromAdrress"];
-            string toAdress = ConfigurationManager.AppSettings["ToAdrress"];
+            string fromAddress = ConfigurationManager.AppSettings["FromAdrress"];
+            string toAddress = ConfigurationManager.AppSettings["ToAdrress"];
             string smtpServer = ConfigurationManager.AppSettings["SmtpServer"];
             string username = ConfigurationManager.AppSettings["User"];
             string password = ConfigurationManager.AppSettings["Password"];
@@ -137,7 +137,7 @@ namespace CreateAutomaticHostDump
             if (!string.IsNullOrEmpty(domain))
                 ((NetworkCredential)smtpClient.Credentials).Domain = domain;
 
-            MailMessage mail = new MailMessage(fromAdress, toAdress);
+            MailMessage mail = new MailMessage(fromAddress, toAddress);
             mail.Body = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Log.txt"));
             mail.Subject = "Dump de Host gerado";
             smtpClient.Send(mail);
