@@ -145,7 +145,7 @@ namespace CreateAutomaticHostDump
 
         protected override void OnStart(string[] args)
         {
-            Thread thread = new Thread(new ThreadStart(() =>
+            Thread thread = new Thread(() =>
             {
                 // The interval is reread every pass, so config changes take effect without a
                 // restart.
@@ -158,7 +158,7 @@ namespace CreateAutomaticHostDump
                     if(active)
                         CheckProcessMemory();
                 }
-            }));
+            });
             thread.Start();
         }
         protected override void OnStop()
